@@ -11,7 +11,7 @@ namespace App.DynamicCompilation
     {
         private readonly List<InteropForwarder> entries = new List<InteropForwarder>();
         // Set by a listener's stop; the adds that stop early clear it when they start.
-        private bool isValid;
+        private bool isStopped;
         private bool isHidden;
         private bool isTemporary;
         public string Options { get; set; }
@@ -100,7 +100,7 @@ namespace App.DynamicCompilation
         {
             if (level == 0)
             {
-                isValid = false;
+                isStopped = false;
                 OnAddStarted();
             }
             // The top folder takes directoryPathInArchive as its name; each subfolder is named under its parent.
@@ -113,7 +113,7 @@ namespace App.DynamicCompilation
                 PrepareEntry(folder);
             foreach (string fileName in Directory.GetFiles(path))
             {
-                if (isValid)
+                if (isStopped)
                     break;
                 if (flags == EntryFlags.Update)
                     UpdateFileInDirectory(fileName, name);
@@ -124,14 +124,14 @@ namespace App.DynamicCompilation
             {
                 foreach (string directory in Directory.GetDirectories(path))
                 {
-                    if (isValid)
+                    if (isStopped)
                         break;
                     CreateEntryCore(directory, name, flags, recurse, level + 1);
                 }
             }
             if (IsVerbose())
                 WriteStatusLine(GetStatusWriter(), LookupString(27928), path);
-            if (level == 0 && !isValid)
+            if (level == 0 && !isStopped)
                 OnAddCompleted();
             return folder;
         }
@@ -201,7 +201,7 @@ namespace App.DynamicCompilation
             AddProgress?.Invoke(this, args);
             // A listener's stop ends the add run in progress.
             if (args.Stop)
-                isValid = true;
+                isStopped = true;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string LookupString(int id) => ResourceStrings.GetString(id);

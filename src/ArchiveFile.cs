@@ -46,16 +46,16 @@ namespace App.DynamicCompilation
         {
             if (fileNames == null)
                 throw new ArgumentNullException(ResourceStrings.GetString(27992));
-            // isValid is cleared here so the loops below stop only when it gets set while this
+            // isStopped is cleared here so the loops below stop only when it gets set while this
             // call is adding files. A value left set by an earlier call would otherwise end the
             // loop before the first file.
-            isValid = false;
+            isStopped = false;
             OnAddStarted();
             if (preserveDirHierarchy)
             {
                 foreach (string fileName in fileNames)
                 {
-                    if (isValid)
+                    if (isStopped)
                     {
                         break;
                     }
@@ -77,16 +77,16 @@ namespace App.DynamicCompilation
             {
                 foreach (string fileName in fileNames)
                 {
-                    if (isValid)
+                    if (isStopped)
                     {
                         break;
                     }
                     AddFileEntry(fileName, directoryPathInArchive);
                 }
             }
-            // Completion is raised only if no add set isValid. A run that stopped early raises the
+            // Completion is raised only if no add set isStopped. A run that stopped early raises the
             // start notification without a matching completion.
-            if (!isValid)
+            if (!isStopped)
                 OnAddCompleted();
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
