@@ -20,7 +20,7 @@ namespace App.DynamicCompilation
             return PrepareEntry(entry);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void AddEntryRange(ICollection<InteropForwarder> entries)
+        public void RemoveEntries(ICollection<InteropForwarder> entries)
         {
             if (entries == null)
                 throw new ArgumentNullException(ResourceStrings.GetString(27958));
@@ -28,7 +28,7 @@ namespace App.DynamicCompilation
                 RemoveEntry(entry);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void AddFileNames(ICollection<string> entryNames)
+        public void RemoveEntriesByName(ICollection<string> entryNames)
         {
             if (entryNames == null)
                 throw new ArgumentNullException(ResourceStrings.GetString(27958));

@@ -175,11 +175,11 @@ public sealed class ArchiveFileTests : IDisposable
     {
         InteropForwarder a = archive.AddTextEntry("a", ""), b = archive.AddTextEntry("b", "");
         archive.AddTextEntry("c", "");
-        archive.AddEntryRange(new[] { a });
-        archive.AddFileNames(new[] { "c" });
+        archive.RemoveEntries(new[] { a });
+        archive.RemoveEntriesByName(new[] { "c" });
         Assert.Same(b, Assert.Single(archive));
-        Assert.Throws<ArgumentNullException>(() => archive.AddEntryRange(null));
-        Assert.Throws<ArgumentNullException>(() => archive.AddFileNames(null));
+        Assert.Throws<ArgumentNullException>(() => archive.RemoveEntries(null));
+        Assert.Throws<ArgumentNullException>(() => archive.RemoveEntriesByName(null));
         Assert.Throws<ArgumentNullException>(() => archive.AddFiles(null));
         Assert.Throws<ArgumentNullException>(() => archive.AddFileSet(null));
     }
