@@ -38,7 +38,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddFiles(IEnumerable<string> fileNames) => AddFilesInDirectory(fileNames, null);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void AddFileSet(IEnumerable<string> fileNames) => AddFilesWithDirectory(fileNames, null);
+        public void UpdateFiles(IEnumerable<string> fileNames) => UpdateFilesInDirectory(fileNames, null);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddFilesInDirectory(IEnumerable<string> fileNames, string directoryPathInArchive) => AddFilesCore(fileNames, false, directoryPathInArchive);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -90,7 +90,7 @@ namespace App.DynamicCompilation
                 OnAddCompleted();
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void AddFilesWithDirectory(IEnumerable<string> fileNames, string directoryPathInArchive)
+        public void UpdateFilesInDirectory(IEnumerable<string> fileNames, string directoryPathInArchive)
         {
             if (fileNames == null)
                 throw new ArgumentNullException(ResourceStrings.GetString(27992));

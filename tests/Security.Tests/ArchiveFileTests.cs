@@ -54,7 +54,7 @@ public sealed class ArchiveFileTests : IDisposable
         Assert.Equal(2, archive.Count());
         archive.UpdateFile(a);
         archive.UpdateFile(a);
-        archive.AddFileSet(new[] { a, a });
+        archive.UpdateFiles(new[] { a, a });
         archive.UpdateFileInDirectory(a, "");
         Assert.Equal(new[] { "a.txt", a, "a.txt" }, Names());
     }
@@ -181,7 +181,7 @@ public sealed class ArchiveFileTests : IDisposable
         Assert.Throws<ArgumentNullException>(() => archive.RemoveEntries(null));
         Assert.Throws<ArgumentNullException>(() => archive.RemoveEntriesByName(null));
         Assert.Throws<ArgumentNullException>(() => archive.AddFiles(null));
-        Assert.Throws<ArgumentNullException>(() => archive.AddFileSet(null));
+        Assert.Throws<ArgumentNullException>(() => archive.UpdateFiles(null));
     }
 
     [Fact]
