@@ -96,7 +96,7 @@ namespace App.DynamicCompilation
             entry.SourcePath = null;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private InteropForwarder CreateEntryCore(string path, string directoryPathInArchive, EntryFlags flags, bool recurse, int level)
+        private InteropForwarder WalkDirectory(string path, string directoryPathInArchive, EntryFlags flags, bool recurse, int level)
         {
             if (level == 0)
             {
@@ -126,7 +126,7 @@ namespace App.DynamicCompilation
                 {
                     if (isStopped)
                         break;
-                    CreateEntryCore(directory, name, flags, recurse, level + 1);
+                    WalkDirectory(directory, name, flags, recurse, level + 1);
                 }
             }
             if (IsVerbose())

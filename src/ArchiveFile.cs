@@ -114,13 +114,13 @@ namespace App.DynamicCompilation
             return AddFileEntry(fileName, directoryPathInArchive);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddEntryByPath(string path) => AddEntryByPathWithMode(path, null);
+        public InteropForwarder UpdateDirectory(string path) => UpdateDirectoryInDirectory(path, null);
         /// <summary>
-        /// This differs from OpenEntryWithDirectory only in passing EntryFlags.Update instead of
+        /// This differs from AddDirectoryInDirectory only in passing EntryFlags.Update instead of
         /// EntryFlags.None.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddEntryByPathWithMode(string path, string directoryPathInArchive) => CreateEntryWithMode(path, directoryPathInArchive, EntryFlags.Update);
+        public InteropForwarder UpdateDirectoryInDirectory(string path, string directoryPathInArchive) => AddDirectoryCore(path, directoryPathInArchive, EntryFlags.Update);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RefreshFile(string itemName) => RefreshFileInDirectory(itemName, null);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -132,7 +132,7 @@ namespace App.DynamicCompilation
             if (FileExists(itemName))
                 UpdateFileInDirectory(itemName, directoryPathInArchive);
             else if (DirectoryExists(itemName))
-                AddEntryByPathWithMode(itemName, directoryPathInArchive);
+                UpdateDirectoryInDirectory(itemName, directoryPathInArchive);
             else
                 throw new FileNotFoundException((string)FormatMessage(LookupString(27836), itemName));
         }
@@ -279,11 +279,11 @@ namespace App.DynamicCompilation
             return AddBytesEntry(entryName, content);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder OpenEntry(string path) => OpenEntryWithDirectory(path, null);
+        public InteropForwarder AddDirectory(string path) => AddDirectoryInDirectory(path, null);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder OpenEntryWithDirectory(string path, string directoryPathInArchive) => CreateEntryWithMode(path, directoryPathInArchive, EntryFlags.None);
+        public InteropForwarder AddDirectoryInDirectory(string path, string directoryPathInArchive) => AddDirectoryCore(path, directoryPathInArchive, EntryFlags.None);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder CreateEntry(string name)
+        public InteropForwarder AddDirectoryByName(string name)
         {
             InteropForwarder entry = (InteropForwarder)GetEntryInfo(name);
             entry.Archive = new ArchiveReference(this);
@@ -301,12 +301,12 @@ namespace App.DynamicCompilation
             return entry;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private InteropForwarder CreateEntryWithMode(string path, string directoryPathInArchive, EntryFlags flags)
+        private InteropForwarder AddDirectoryCore(string path, string directoryPathInArchive, EntryFlags flags)
         {
-            // A null directory becomes "", so CreateEntryCore never receives null.
+            // A null directory becomes "", so WalkDirectory never receives null.
             if (directoryPathInArchive == null)
                 directoryPathInArchive = "";
-            return CreateEntryCore(path, directoryPathInArchive, flags, true, 0);
+            return WalkDirectory(path, directoryPathInArchive, flags, true, 0);
         }
     }
 }

@@ -60,23 +60,23 @@ public sealed class ArchiveFileTests : IDisposable
     }
 
     [Fact]
-    public void OpenEntry_WalksNestedFoldersUnderTheirNames()
+    public void AddDirectory_WalksNestedFoldersUnderTheirNames()
     {
         string tree = Tree();
-        Assert.Null(archive.OpenEntry(tree));
-        Assert.Equal("docs/", archive.OpenEntryWithDirectory(tree, "docs").FileName);
+        Assert.Null(archive.AddDirectory(tree));
+        Assert.Equal("docs/", archive.AddDirectoryInDirectory(tree, "docs").FileName);
         Assert.Equal(new[] { "docs/", "docs/sub/", "docs/sub/deep.txt", "docs/sub/empty/", "docs/top.txt", "sub/", "sub/deep.txt", "sub/empty/", "top.txt" },
             Names().OrderBy(n => n, StringComparer.Ordinal));
         Assert.Null(archive.First(entry => entry.FileName == "sub/").SourcePath);
     }
 
     [Fact]
-    public void AddEntryByPath_ReplacesTheFolderFilesInsteadOfDoublingThem()
+    public void UpdateDirectory_ReplacesTheFolderFilesInsteadOfDoublingThem()
     {
         string tree = Tree();
-        archive.AddEntryByPathWithMode(tree, "docs");
-        archive.AddEntryByPath(tree);
-        archive.AddEntryByPath(tree);
+        archive.UpdateDirectoryInDirectory(tree, "docs");
+        archive.UpdateDirectory(tree);
+        archive.UpdateDirectory(tree);
         Assert.Equal(9, archive.Count());
         Assert.Equal(9, Names().Distinct().Count());
     }
@@ -160,12 +160,12 @@ public sealed class ArchiveFileTests : IDisposable
     }
 
     [Fact]
-    public void CreateEntry_AddsAVirtualFolderWithSomeSettings()
+    public void AddDirectoryByName_AddsAVirtualFolderWithSomeSettings()
     {
         archive.Options = "o";
         archive.Format = "f";
         archive.Hidden = true;
-        InteropForwarder entry = archive.CreateEntry("docs");
+        InteropForwarder entry = archive.AddDirectoryByName("docs");
         Assert.Equal(("docs/", EntryAttribute.Virtual, "f", true, (string)null), (entry.FileName, entry.Attribute, entry.Format, entry.Hidden, entry.Options));
         Assert.False(Directory.Exists(Path.Combine(root, "docs")));
     }
@@ -218,7 +218,7 @@ public sealed class ArchiveFileTests : IDisposable
         archive.AddProgress += (sender, args) => { heard.Add(args.Kind); args.Stop = stop && args.Kind == AddProgressKind.EntryAdded; };
         archive.AddFiles(files);
         Assert.Equal(new[] { AddProgressKind.Started, AddProgressKind.EntryAdded }, heard);
-        archive.OpenEntry(Tree());
+        archive.AddDirectory(Tree());
         Assert.Equal(4, heard.Count);
         Assert.Equal(2, archive.Count());
         heard.Clear();
