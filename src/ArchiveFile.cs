@@ -122,9 +122,9 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder UpdateDirectoryInDirectory(string path, string directoryPathInArchive) => AddDirectoryCore(path, directoryPathInArchive, EntryFlags.Update);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void RefreshFile(string itemName) => RefreshFileInDirectory(itemName, null);
+        public void UpdateItem(string itemName) => UpdateItemInDirectory(itemName, null);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void RefreshFileInDirectory(string itemName, string directoryPathInArchive)
+        public void UpdateItemInDirectory(string itemName, string directoryPathInArchive)
         {
             // A file takes priority over a directory of the same name. A file is replaced through
             // UpdateFileInDirectory, a directory is added with the Update flag, and anything else

@@ -9,7 +9,7 @@ foreach (string path in args)
 {
     try
     {
-        archive.RefreshFile(path);
+        archive.UpdateItem(path);
     }
     catch (FileNotFoundException error)
     {

@@ -82,14 +82,14 @@ public sealed class ArchiveFileTests : IDisposable
     }
 
     [Fact]
-    public void RefreshFile_TakesAFileOrAFolderAndRefusesAMissingPath()
+    public void UpdateItem_TakesAFileOrAFolderAndRefusesAMissingPath()
     {
         string a = Make("a.txt"), tree = Tree();
-        archive.RefreshFileInDirectory(a, "");
-        archive.RefreshFileInDirectory(a, "");
-        archive.RefreshFile(tree);
+        archive.UpdateItemInDirectory(a, "");
+        archive.UpdateItemInDirectory(a, "");
+        archive.UpdateItem(tree);
         Assert.Equal(new[] { "a.txt", "sub/", "sub/deep.txt", "sub/empty/", "top.txt" }, Names().OrderBy(n => n, StringComparer.Ordinal));
-        Assert.Throws<FileNotFoundException>(() => archive.RefreshFile(Path.Combine(root, "missing")));
+        Assert.Throws<FileNotFoundException>(() => archive.UpdateItem(Path.Combine(root, "missing")));
     }
 
     [Fact]
