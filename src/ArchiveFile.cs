@@ -215,27 +215,27 @@ namespace App.DynamicCompilation
             return entry;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddTextFile(string entryName, string content) => AddTextFileWithEncoding(entryName, content, (Encoding)GetDefaultEncoding());
+        public InteropForwarder UpdateTextEntry(string entryName, string content) => UpdateTextEntryWithEncoding(entryName, content, (Encoding)GetDefaultEncoding());
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddTextFileWithEncoding(string entryName, string content, Encoding encoding)
+        public InteropForwarder UpdateTextEntryWithEncoding(string entryName, string content, Encoding encoding)
         {
             ValidateEntryName(entryName);
             return WriteTextEntry(entryName, content, encoding);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddEntryWithModeValidated(string entryName, EntryMode mode)
+        public InteropForwarder UpdateEntryWithMode(string entryName, EntryMode mode)
         {
             ValidateEntryName(entryName);
             return AddEntryWithMode(entryName, mode);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddEntryWithOptionsValidated(string entryName, CommandRunner runner, EntryFormat format)
+        public InteropForwarder UpdateEntryWithOptions(string entryName, CommandRunner runner, EntryFormat format)
         {
             ValidateEntryName(entryName);
             return AddEntryWithOptions(entryName, runner, format);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddStreamEntryValidated(string entryName, Stream stream)
+        public InteropForwarder UpdateStreamEntry(string entryName, Stream stream)
         {
             ValidateEntryName(entryName);
             return AddStreamEntry(entryName, stream);
@@ -256,7 +256,7 @@ namespace App.DynamicCompilation
                 entryName = (string)GetFileNameOnly(entryName);
             }
             string nameInArchive = (string)ComposeEntries(entryName, directory);
-            // The validated variants replace an entry with the same name rather than adding a
+            // The Update variants replace an entry with the same name rather than adding a
             // second one.
             if (FindByName(nameInArchive) != null)
                 RemoveEntryByName(nameInArchive);
@@ -273,7 +273,7 @@ namespace App.DynamicCompilation
             return AddStreamEntry(entryName, stream);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public InteropForwarder AddBytesEntryValidated(string entryName, byte[] content)
+        public InteropForwarder UpdateBytesEntry(string entryName, byte[] content)
         {
             ValidateEntryName(entryName);
             return AddBytesEntry(entryName, content);

@@ -133,18 +133,18 @@ public sealed class ArchiveFileTests : IDisposable
     }
 
     [Fact]
-    public void ValidatedAdds_ReplaceBySameNameAndRefuseAnEmptyName()
+    public void UpdateEntries_ReplaceBySameNameAndRefuseAnEmptyName()
     {
         archive.AddTextEntry("docs/r.txt", "1");
-        archive.AddTextFile("docs\\r.txt", "2");
-        archive.AddTextFileWithEncoding("docs/r.txt", "3", Encoding.UTF8);
-        archive.AddStreamEntryValidated("docs\\r.txt", new MemoryStream());
-        archive.AddBytesEntryValidated("docs\\r.txt", new byte[1]);
-        archive.AddEntryWithModeValidated("docs\\r.txt", (name, stream) => { });
-        InteropForwarder last = archive.AddEntryWithOptionsValidated("docs\\r.txt", name => null, (name, stream) => { });
+        archive.UpdateTextEntry("docs\\r.txt", "2");
+        archive.UpdateTextEntryWithEncoding("docs/r.txt", "3", Encoding.UTF8);
+        archive.UpdateStreamEntry("docs\\r.txt", new MemoryStream());
+        archive.UpdateBytesEntry("docs\\r.txt", new byte[1]);
+        archive.UpdateEntryWithMode("docs\\r.txt", (name, stream) => { });
+        InteropForwarder last = archive.UpdateEntryWithOptions("docs\\r.txt", name => null, (name, stream) => { });
         Assert.Same(last, Assert.Single(archive));
-        Assert.Throws<ArgumentNullException>(() => archive.AddTextFile("", "x"));
-        Assert.Throws<ArgumentNullException>(() => archive.AddBytesEntryValidated(null, new byte[1]));
+        Assert.Throws<ArgumentNullException>(() => archive.UpdateTextEntry("", "x"));
+        Assert.Throws<ArgumentNullException>(() => archive.UpdateBytesEntry(null, new byte[1]));
     }
 
     [Fact]
