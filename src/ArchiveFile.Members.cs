@@ -53,7 +53,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private object GetEntryPath(InteropForwarder entry) => entry.FileName;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object ComposeEntries(string fileName, string directoryPathInArchive)
+        private object GetNameInArchive(string fileName, string directoryPathInArchive)
         {
             // The name in the archive always uses '/'. With a directory, only the file's last part is kept under it.
             string name = fileName.Replace('\\', '/');
@@ -72,7 +72,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private object GetFileNameOnly(string name) => name.Substring(name.LastIndexOf('\\') + 1);
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object CombineEntries(string fileName, string nameInArchive)
+        private object CreateFileEntry(string fileName, string nameInArchive)
         {
             FileSystemInfo info = Directory.Exists(fileName) ? new DirectoryInfo(fileName) : new FileInfo(fileName);
             InteropForwarder entry = new InteropForwarder(nameInArchive) { SourcePath = fileName };
@@ -80,15 +80,15 @@ namespace App.DynamicCompilation
             return entry;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object ResolveEntryName(string entryName, Stream stream) => new InteropForwarder((string)ComposeEntries(entryName, null)) { SourceStream = stream };
+        private object CreateStreamEntry(string entryName, Stream stream) => new InteropForwarder((string)GetNameInArchive(entryName, null)) { SourceStream = stream };
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object FindEntry(string entryName, EntryMode mode) => new InteropForwarder((string)ComposeEntries(entryName, null)) { ContentWriter = mode };
+        private object CreateWriterEntry(string entryName, EntryMode mode) => new InteropForwarder((string)GetNameInArchive(entryName, null)) { ContentWriter = mode };
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object ExecuteEntryOperation(string entryName, CommandRunner runner, EntryFormat format) => new InteropForwarder((string)ComposeEntries(entryName, null)) { ContentOpener = runner, ContentCloser = format };
+        private object CreateOpenerEntry(string entryName, CommandRunner runner, EntryFormat format) => new InteropForwarder((string)GetNameInArchive(entryName, null)) { ContentOpener = runner, ContentCloser = format };
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private object GetEntryInfo(string entryName) => new InteropForwarder((string)ComposeEntries(entryName, null));
+        private object CreateEmptyEntry(string entryName) => new InteropForwarder((string)GetNameInArchive(entryName, null));
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void CloseEntry(InteropForwarder entry)
+        private void MakeDirectoryEntry(InteropForwarder entry)
         {
             // A folder entry's name ends in '/' and it has no content of its own.
             if (!entry.FileName.EndsWith("/"))
@@ -104,9 +104,9 @@ namespace App.DynamicCompilation
                 OnAddStarted();
             }
             // The top folder takes directoryPathInArchive as its name; each subfolder is named under its parent.
-            string name = level == 0 ? directoryPathInArchive : (string)ComposeEntries(path, directoryPathInArchive);
-            InteropForwarder folder = (InteropForwarder)CombineEntries(path, name);
-            CloseEntry(folder);
+            string name = level == 0 ? directoryPathInArchive : (string)GetNameInArchive(path, directoryPathInArchive);
+            InteropForwarder folder = (InteropForwarder)CreateFileEntry(path, name);
+            MakeDirectoryEntry(folder);
             if (IsEmptyName(name) || FindByName(folder.FileName) != null)
                 folder = null;
             else

@@ -12,8 +12,8 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder AddFileEntry(string fileName, string directoryPathInArchive)
         {
-            string nameInArchive = (string)ComposeEntries(fileName, directoryPathInArchive);
-            InteropForwarder entry = (InteropForwarder)CombineEntries(fileName, nameInArchive);
+            string nameInArchive = (string)GetNameInArchive(fileName, directoryPathInArchive);
+            InteropForwarder entry = (InteropForwarder)CreateFileEntry(fileName, nameInArchive);
             // The status line is written only in verbose mode and does not affect the entry.
             if (IsVerbose())
                 WriteStatusLine(GetStatusWriter(), LookupString(27928), fileName);
@@ -106,7 +106,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder UpdateFileInDirectory(string fileName, string directoryPathInArchive)
         {
-            string nameInArchive = (string)ComposeEntries(fileName, directoryPathInArchive);
+            string nameInArchive = (string)GetNameInArchive(fileName, directoryPathInArchive);
             // An existing entry with the same archive name is removed first, so the new entry
             // replaces it instead of sitting beside it under one name.
             if (FindByName(nameInArchive) != null)
@@ -157,7 +157,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder AddStreamEntry(string entryName, Stream stream)
         {
-            InteropForwarder entry = (InteropForwarder)ResolveEntryName(entryName, stream);
+            InteropForwarder entry = (InteropForwarder)CreateStreamEntry(entryName, stream);
             // GetCurrentTime is called once for each timestamp, so the three values can differ
             // slightly.
             SetEntryTimes(entry, GetCurrentTime(), GetCurrentTime(), GetCurrentTime());
@@ -168,7 +168,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder AddEntryWithMode(string entryName, EntryMode mode)
         {
-            InteropForwarder entry = (InteropForwarder)FindEntry(entryName, mode);
+            InteropForwarder entry = (InteropForwarder)CreateWriterEntry(entryName, mode);
             if (IsVerbose())
                 WriteStatusLine(GetStatusWriter(), LookupString(27928), entryName);
             return PrepareEntry(entry);
@@ -176,7 +176,7 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder AddEntryWithOptions(string entryName, CommandRunner runner, EntryFormat format)
         {
-            InteropForwarder entry = (InteropForwarder)ExecuteEntryOperation(entryName, runner, format);
+            InteropForwarder entry = (InteropForwarder)CreateOpenerEntry(entryName, runner, format);
             SetEntryTimes(entry, GetCurrentTime(), GetCurrentTime(), GetCurrentTime());
             if (IsVerbose())
                 WriteStatusLine(GetStatusWriter(), LookupString(27928), entryName);
@@ -255,7 +255,7 @@ namespace App.DynamicCompilation
                 directory = (string)GetDirectoryPart(entryName);
                 entryName = (string)GetFileNameOnly(entryName);
             }
-            string nameInArchive = (string)ComposeEntries(entryName, directory);
+            string nameInArchive = (string)GetNameInArchive(entryName, directory);
             // The Update variants replace an entry with the same name rather than adding a
             // second one.
             if (FindByName(nameInArchive) != null)
@@ -285,9 +285,9 @@ namespace App.DynamicCompilation
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder AddDirectoryByName(string name)
         {
-            InteropForwarder entry = (InteropForwarder)GetEntryInfo(name);
+            InteropForwarder entry = (InteropForwarder)CreateEmptyEntry(name);
             entry.Archive = new ArchiveReference(this);
-            CloseEntry(entry);
+            MakeDirectoryEntry(entry);
             SetEntryEncoding(entry, GetEncodingSetting());
             SetEntryFormat(entry, GetFormatSetting());
             SetEntryTimes(entry, GetCurrentTime(), GetCurrentTime(), GetCurrentTime());
