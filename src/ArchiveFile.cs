@@ -269,8 +269,7 @@ namespace App.DynamicCompilation
                 throw new ArgumentException(LookupString(28110), LookupString(28138));
             // This MemoryStream wraps the caller's array without copying it. Changes the caller
             // makes to the array later show up in the entry's data.
-            MemoryStream stream = new MemoryStream(content);
-            return AddStreamEntry(entryName, stream);
+            return AddStreamEntry(entryName, new MemoryStream(content));
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InteropForwarder UpdateBytesEntry(string entryName, byte[] content)
